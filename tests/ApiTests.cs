@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using Autodesk.Buzzsaw.BzLocation.Component;
+using PROJECTPOINTCLIENTLib;
+using Xunit;
+
+namespace Autodesk.Buzzsaw.BzLocation.Tests
+{
+    public class ApiTests : TestEnvironment
+    {
+        ILocationMgr _mgr = new RegLocationMgr();
+
+        [Fact]
+        public void GoodAccountGivesSessionAndItsLogin()
+        {
+            ILogin login;
+            Assert.NotNull(API.CreateSession(new BzSite(DemoUrl, DemoUrl), "demo", "demo", false, out login));
+
+            Assert.Equal(new object[] { DemoUrl, "demo", "demo", "demo" }, new object[] { login.ActualUrl, login.SiteName, login.UserName, login.Password });
+            Assert.Same(login, API.GetAllLoginsFromSession()[0]);
+            Assert.Contains(login, API.GetAllLoginsFromSession(DemoUrl.ToUpper()));
+            Assert.Empty(API.GetAllLoginsFromSession("https://localhost/elsewhere"));
+        }
+
+        [Theory]
+        [InlineData("demo", "wrong")]
+        [InlineData("", "demo")]
+        public void RefusedLoginThrowsWithLoginErrorTexts(string user, string password)
+        {
+            ILogin login;
+            BzLocException e = Assert.Throws<BzLocException>(() => API.CreateSession(new BzSite(DemoUrl, DemoUrl), user, password, true, out login));
+
+            Assert.Equal(new string[] { "LoginErrorCaption", "LoginErrorText" }, new string[] { e.CaptionResourceName, e.TextResourceName });
+            Assert.NotEmpty(API.GetResourceString(e.CaptionResourceName));
+            Assert.NotEmpty(API.GetResourceString(e.TextResourceName));
+        }
+
+        [Fact]
+        public void ThickUrlIsRemappedAndItsLoginSavedToUserDat()
+        {
+            string sitesRoot = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(sitesRoot, "webdav.buzzsaw.com", "site"));
+            File.WriteAllText(Path.Combine(sitesRoot, "webdav.buzzsaw.com", "site.users"), "ann pw\n");
+            Environment.SetEnvironmentVariable("SITES_ROOT", sitesRoot);
+            BzSite site = new BzSite("http://projectpoint.buzzsaw.com/site", "http://projectpoint.buzzsaw.com/site");
+
+            ILogin login;
+            Assert.NotNull(API.CreateSession(site, "ann", "pw", true, out login));
+
+            Assert.Equal("https://webdav.buzzsaw.com/site", login.ActualUrl);
+            Assert.Equal(site.ActualUrl, Assert.Single(API.GetMRUSites()).ActualUrl);
+            ILogin saved = Assert.Single(API.GetSavedLogins().GetLoginsForSite(site));
+            Assert.Equal(new string[] { "https://webdav.buzzsaw.com/site", "ann", "pw" }, new string[] { saved.ActualUrl, saved.UserName, saved.Password });
+            Directory.Delete(sitesRoot, true);
+        }
+
+        [Fact]
+        public void ShortcutIsCreatedOnlyForAnExistingFolderOrFileWithAName()
+        {
+            ILogin login;
+            IPPSession session = API.CreateSession(new BzSite(DemoUrl, DemoUrl), "demo", "demo", false, out login);
+            ILocation created;
+
+            Assert.Equal(API.CreateShortcutResult.Ok, API.CreateBuzzsawShortcut(session, DemoUrl, login, "/Drawings", "Plans", false, _mgr, false, out created));
+            Assert.Equal("/Drawings", _mgr.ReadLocationByName("Plans").LocationData.Folder);
+            Assert.Equal(API.CreateShortcutResult.NameNotSpecified, API.CreateBuzzsawShortcut(session, DemoUrl, login, "/Drawings", "", false, _mgr, false, out created));
+            Assert.Equal(API.CreateShortcutResult.LocationNotFound, API.CreateBuzzsawShortcut(session, DemoUrl, login, "/Missing", "Other", false, _mgr, false, out created));
+            Assert.Equal(API.CreateShortcutResult.ShortcutAlreadyExists, API.CreateBuzzsawShortcut(session, DemoUrl, login, @"Drawings\Levels\Plan.dwg", "Plans", false, _mgr, false, out created));
+            Assert.Null(created);
+            Assert.Equal(API.CreateShortcutResult.Ok, API.CreateBuzzsawShortcut(session, DemoUrl, login, @"Drawings\Levels\Plan.dwg", "Plans", false, _mgr, true, out created));
+            Assert.Equal(PPResourceType.PPRESOURCE_FILE, _mgr.ReadLocationByName("Plans").LocationData.PPObjectType);
+            Assert.Equal(API.CreateShortcutResult.LocationInvalidType, API.CreateBuzzsawShortcut(session, DemoUrl, login, "/", "Root", false, _mgr, false, out created));
+        }
+    }
+}

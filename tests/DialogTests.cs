@@ -1,0 +1,118 @@
+using System.Linq;
+using System.Windows.Forms;
+using Autodesk.Buzzsaw.BzLocation.Component;
+using PROJECTPOINTCLIENTLib;
+using Xunit;
+using static Autodesk.Buzzsaw.BzLocation.Tests.DialogDriver;
+
+namespace Autodesk.Buzzsaw.BzLocation.Tests
+{
+    public class DialogTests : TestEnvironment
+    {
+        IBzLocationComponent _component = new BzLocationComponent();
+        ILocationMgr _mgr = new RegLocationMgr();
+
+        private static bool _SignIn(string password)
+        {
+            Login login = Top<Login>();
+            if (login == null)
+            {
+                return false;
+            }
+            Field<ComboBox>(login, "site").Text = DemoUrl;
+            Field<TextBox>(login, "user").Text = "demo";
+            Field<TextBox>(login, "password").Text = password;
+            Click(login, "ok");
+            return true;
+        }
+
+        [Fact]
+        public void LoginDialogReturnsSiteLocationOrStaysOnError()
+        {
+            ILocation location = Run(() => _component.LaunchLoginDlg(System.IntPtr.Zero, null, _mgr),
+                () => _SignIn("demo"));
+
+            ILocationData data = location.LocationData;
+            Assert.Equal(new object[] { DemoUrl, "/", PPResourceType.PPRESOURCE_SITE, "demo" }, new object[] { data.DisplayUrl, data.Folder, data.PPObjectType, data.Username });
+            Assert.Equal("demo", _component.GetLoginsForSessionByUrl(data.ActualUrl)[0].UserName);
+
+            Assert.Null(Run(() => _component.LaunchLoginDlg(System.IntPtr.Zero, null, _mgr),
+                () => _SignIn("wrong"),
+                () => { Form box = MessageBox("LoginErrorCaption"); if (box != null) box.Close(); return box != null; },
+                () => { Login login = Top<Login>(); if (login != null) Click(login, "cancel"); return login != null; }));
+        }
+
+        [Fact]
+        public void AddLocationDialogSavesChosenFolderAndRefusesEmptyName()
+        {
+            ILocation location = Run(() => _component.LaunchAddLocationDlg(System.IntPtr.Zero, _mgr),
+                () => _SignIn("demo"),
+                () =>
+                {
+                    NewLocationShortcut dialog = Top<NewLocationShortcut>();
+                    TreeNode folder = dialog == null ? null : Field<TreeView>(dialog, "tree").Nodes[0].Nodes.Cast<TreeNode>().SingleOrDefault(n => n.Text == "Drawings");
+                    if (folder != null)
+                    {
+                        folder.TreeView.SelectedNode = folder;
+                        Click(dialog, "ok");
+                    }
+                    return folder != null;
+                },
+                () => { Form box = MessageBox("NameNotSpecifiedCaption"); if (box != null) box.Close(); return box != null; },
+                () =>
+                {
+                    NewLocationShortcut dialog = Top<NewLocationShortcut>();
+                    if (dialog != null)
+                    {
+                        Field<TextBox>(dialog, "name").Text = "Plans";
+                        Click(dialog, "ok");
+                    }
+                    return dialog != null;
+                });
+
+            Assert.Equal("Plans", location.LocationData.Name);
+            ILocationData saved = _mgr.ReadLocationByName("Plans").LocationData;
+            Assert.Equal(new object[] { DemoUrl, "/Drawings", PPResourceType.PPRESOURCE_FOLDER }, new object[] { saved.DisplayUrl, saved.Folder, saved.PPObjectType });
+        }
+
+        [Fact]
+        public void ManageDialogSelectsInitialReturnsChosenAndDeletes()
+        {
+            _mgr.CreateLocation(DemoUrl, DemoUrl, "/Drawings", "Alpha", PPResourceType.PPRESOURCE_FOLDER, "", "", false).Save();
+            _mgr.CreateLocation(DemoUrl, DemoUrl, "/", "Beta", PPResourceType.PPRESOURCE_SITE, "", "", false).Save();
+            string initiallySelected = null;
+
+            ILocation chosen = Run(() => _component.LaunchManageLocationsDlg(System.IntPtr.Zero, _mgr.ReadLocationByName("Beta"), _mgr),
+                () =>
+                {
+                    ManageLocationShortcuts dialog = Top<ManageLocationShortcuts>();
+                    if (dialog != null)
+                    {
+                        ListView list = Field<ListView>(dialog, "list");
+                        initiallySelected = list.SelectedItems[0].Text;
+                        list.Items[1].Selected = false;
+                        list.Items[0].Selected = true;
+                        Click(dialog, "ok");
+                    }
+                    return dialog != null;
+                });
+            Assert.Equal("Beta", initiallySelected);
+            Assert.Equal("Alpha", chosen.LocationData.Name);
+
+            Assert.Null(Run(() => _component.LaunchManageLocationsDlg(System.IntPtr.Zero, chosen, _mgr),
+                () => { Form dialog = Top<ManageLocationShortcuts>(); if (dialog != null) Click(dialog, "delete"); return dialog != null; },
+                () => { Form box = MessageBox("DeleteShortcutCaption"); if (box != null) Answer(box, DialogResult.Yes); return box != null; },
+                () =>
+                {
+                    ManageLocationShortcuts dialog = Top<ManageLocationShortcuts>();
+                    bool deleted = dialog != null && Field<ListView>(dialog, "list").Items.Count == 1;
+                    if (deleted)
+                    {
+                        Click(dialog, "cancel");
+                    }
+                    return deleted;
+                }));
+            Assert.Equal("Beta", _mgr.GetLocations().Single().LocationData.Name);
+        }
+    }
+}
