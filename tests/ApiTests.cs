@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Autodesk.Buzzsaw.BzLocation.Component;
 using PROJECTPOINTCLIENTLib;
 using Xunit;
@@ -38,11 +36,8 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
         [Fact]
         public void ThickUrlIsRemappedAndItsLoginSavedToUserDat()
         {
-            string sitesRoot = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(Path.Combine(sitesRoot, "webdav.buzzsaw.com", "site"));
-            File.WriteAllText(Path.Combine(sitesRoot, "webdav.buzzsaw.com", "site.users"), "ann pw\n");
-            Environment.SetEnvironmentVariable("SITES_ROOT", sitesRoot);
-            BzSite site = new BzSite("http://projectpoint.buzzsaw.com/site", "http://projectpoint.buzzsaw.com/site");
+            UseRemappedSite();
+            BzSite site = new BzSite(ThickUrl, ThickUrl);
 
             ILogin login;
             Assert.NotNull(API.CreateSession(site, "ann", "pw", true, out login));
@@ -51,7 +46,6 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
             Assert.Equal(site.ActualUrl, Assert.Single(API.GetMRUSites()).ActualUrl);
             ILogin saved = Assert.Single(API.GetSavedLogins().GetLoginsForSite(site));
             Assert.Equal(new string[] { "https://webdav.buzzsaw.com/site", "ann", "pw" }, new string[] { saved.ActualUrl, saved.UserName, saved.Password });
-            Directory.Delete(sitesRoot, true);
         }
 
         [Fact]

@@ -43,8 +43,35 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
         }
 
         [Fact]
-        public void AddLocationDialogSavesChosenFolderAndRefusesEmptyName()
+        public void LoginDialogFillsTheSavedLoginOfARecentSite()
         {
+            UseRemappedSite();
+            ILogin saved;
+            API.CreateSession(new BzSite(ThickUrl, ThickUrl), "ann", "pw", true, out saved);
+            string[] filled = null;
+
+            ILocation location = Run(() => _component.LaunchLoginDlg(System.IntPtr.Zero, null, _mgr),
+                () =>
+                {
+                    Login login = Top<Login>();
+                    if (login != null)
+                    {
+                        Field<ComboBox>(login, "site").SelectedIndex = 0;
+                        filled = new string[] { Field<TextBox>(login, "user").Text, Field<TextBox>(login, "password").Text };
+                        Click(login, "ok");
+                    }
+                    return login != null;
+                });
+
+            Assert.Equal(new string[] { "ann", "pw" }, filled);
+            Assert.Equal(new string[] { ThickUrl, "https://webdav.buzzsaw.com/site", "ann" },
+                new string[] { location.LocationData.DisplayUrl, location.LocationData.ActualUrl, location.LocationData.Username });
+        }
+
+        [Fact]
+        public void AddLocationDialogSavesChosenFolderRefusesEmptyNameAndReplacesOnYes()
+        {
+            _mgr.CreateLocation(DemoUrl, DemoUrl, "/", "Plans", PPResourceType.PPRESOURCE_SITE, "", "", false).Save();
             ILocation location = Run(() => _component.LaunchAddLocationDlg(System.IntPtr.Zero, _mgr),
                 () => _SignIn("demo"),
                 () =>
@@ -68,7 +95,8 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
                         Click(dialog, "ok");
                     }
                     return dialog != null;
-                });
+                },
+                () => { Form box = MessageBox("ShortcutAlreadyExistsCaption"); if (box != null) Answer(box, DialogResult.Yes); return box != null; });
 
             Assert.Equal("Plans", location.LocationData.Name);
             ILocationData saved = _mgr.ReadLocationByName("Plans").LocationData;

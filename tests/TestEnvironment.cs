@@ -11,9 +11,12 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
     /// Each test starts from an empty HKCU\Software\Autodesk and user.dat folder, on the demo site
     /// shipped with the stand-in.
     /// </summary>
-    public abstract class TestEnvironment
+    public abstract class TestEnvironment : IDisposable
     {
         public const string DemoUrl = "https://localhost/demo";
+        public const string ThickUrl = "http://projectpoint.buzzsaw.com/site";
+
+        string _sitesRoot;
 
         protected TestEnvironment()
         {
@@ -24,6 +27,26 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
                 Directory.Delete(userDatFolder, true);
             }
             Environment.SetEnvironmentVariable("SITES_ROOT", null);
+        }
+
+        /// <summary>
+        /// Points SITES_ROOT at a site that only the server ThickUrl is remapped to holds, with the
+        /// account "ann pw".
+        /// </summary>
+        protected void UseRemappedSite()
+        {
+            _sitesRoot = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(_sitesRoot, "webdav.buzzsaw.com", "site"));
+            File.WriteAllText(Path.Combine(_sitesRoot, "webdav.buzzsaw.com", "site.users"), "ann pw\n");
+            Environment.SetEnvironmentVariable("SITES_ROOT", _sitesRoot);
+        }
+
+        public void Dispose()
+        {
+            if (_sitesRoot != null)
+            {
+                Directory.Delete(_sitesRoot, true);
+            }
         }
     }
 }
