@@ -49,7 +49,8 @@ namespace Autodesk.AutoCAD.Runtime
 
   /// <summary>
   /// Mono's registry lowercases key names, so each key keeps the name its caller gave in its
-  /// default value, and GetSubKeyNames lists that name.
+  /// default value, and GetSubKeyNames lists that name. Mono also keeps one copy of a key's values
+  /// for each spelling of its path, so paths are handed on without a trailing backslash.
   /// </summary>
   public sealed class RegistryKey : IDisposable
   {
@@ -69,12 +70,12 @@ namespace Autodesk.AutoCAD.Runtime
 
     public RegistryKey OpenSubKey(string name)
     {
-      return _Wrap(_key.OpenSubKey(name));
+      return _Wrap(_key.OpenSubKey(name.TrimEnd('\\')));
     }
 
     public RegistryKey OpenSubKey(string name, bool writable)
     {
-      return _Wrap(_key.OpenSubKey(name, writable));
+      return _Wrap(_key.OpenSubKey(name.TrimEnd('\\'), writable));
     }
 
     public RegistryKey CreateSubKey(string subkey)
@@ -129,7 +130,7 @@ namespace Autodesk.AutoCAD.Runtime
 
     public void DeleteSubKeyTree(string subkey)
     {
-      _key.DeleteSubKeyTree(subkey);
+      _key.DeleteSubKeyTree(subkey.TrimEnd('\\'));
     }
 
     public void Dispose()

@@ -65,6 +65,11 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
 
             ILocation[] locations = _mgr.GetLocations();
 
+            // the next start reads the flag through the path without its trailing backslash
+            using (Microsoft.Win32.RegistryKey copied = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(API.ACPROJECT_VALUES_COPIED_KEY.TrimEnd('\\')))
+            {
+                Assert.Equal("True", copied.GetValue(API.ACPROJECT_VALUES_COPIED_VALUE));
+            }
             Assert.Equal(new string[] { "demo", "demo_1", "other" }, locations.Select(l => l.LocationData.Name));
             ILocationData imported = locations[1].LocationData;
             Assert.Equal(new object[] { DemoUrl, "/Drawings", PPResourceType.PPRESOURCE_FOLDER, "demo", "demo", true },

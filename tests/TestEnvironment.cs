@@ -8,7 +8,7 @@ using Xunit;
 namespace Autodesk.Buzzsaw.BzLocation.Tests
 {
     /// <summary>
-    /// Each test starts from an empty HKCU\Software\Autodesk and user.dat folder, on the demo site
+    /// Each test starts with the component's registry keys and user.dat folder emptied, on the demo site
     /// shipped with the stand-in.
     /// </summary>
     public abstract class TestEnvironment : IDisposable
