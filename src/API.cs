@@ -72,7 +72,7 @@ namespace Autodesk.Buzzsaw.BzLocation
             try
             {
               session = new PPSessionClass();
-              session.LogIn(user, password, site.ActualUrl);
+              session.LogIn(user, password, webDAVSite);
               newLogin = new BzLogin(site.DisplayUrl, webDAVSite, user, password);
             }
             catch (Exception)
@@ -812,7 +812,7 @@ namespace Autodesk.Buzzsaw.BzLocation
       {
         // for AEC-B2B, we have password disabled, so we don't want to overwrite
         // existing stored passwords with new blank ones
-        if (String.Compare(logins[iSavedLoginIndex].Password, password) == 0)
+        if (password.Length == 0 || String.Compare(logins[iSavedLoginIndex].Password, password) == 0)
         {
           newLogin = logins[iSavedLoginIndex];
         }
@@ -1055,7 +1055,7 @@ namespace Autodesk.Buzzsaw.BzLocation
       return (string.Compare(serverName, "projectpoint.buzzsaw.com", true) == 0 ||
         string.Compare(serverName, "folders.buzzsaw.com", true) == 0 ||
         string.Compare(serverName, "webfolders.buzzsaw.com", true) == 0 ||
-        string.Compare(serverName, "webdav.buzzsaw.com") == 0);
+        string.Compare(serverName, "webdav.buzzsaw.com", true) == 0);
     }
 
     private static IPPSession _TryRemappedWebDAVLogin(ISite site, string user, string password, 
@@ -1072,7 +1072,7 @@ namespace Autodesk.Buzzsaw.BzLocation
       }
       catch (Exception)
       {
-        session = null;
+        return null;
       }
 
       try

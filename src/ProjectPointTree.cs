@@ -434,9 +434,9 @@ namespace Autodesk.Buzzsaw.BzLocation
 
 
             /// <summary>
-            /// Worker thread body. Any failure, including ThreadAbortException, is swallowed, so
-            /// GettingChildNodesComplete is never called and that thread's slot is never given
-            /// back.
+            /// Worker thread body. A failed fetch still calls GettingChildNodesComplete, leaving the
+            /// node with no children, so that thread's slot is given back; the abort at teardown is
+            /// swallowed.
             /// </summary>
             public void FillInChildrenThreadProc()
             {
@@ -474,8 +474,18 @@ namespace Autodesk.Buzzsaw.BzLocation
                     // is not read while this thread is still running.
                     _tree.Invoke(dele, new object[] {this});
                 }
+                catch (ThreadAbortException)
+                {
+                }
                 catch (System.Exception)
                 {
+                    try
+                    {
+                        _tree.Invoke(new ProjectPointTree.GettingChildNodesCompleteDelegate(_tree.GettingChildNodesComplete), new object[] {this});
+                    }
+                    catch (System.Exception)
+                    {
+                    }
                 }
             }
 

@@ -98,14 +98,18 @@ namespace Autodesk.Buzzsaw.BzLocation {
 						stream.next_out = outPtr;
 						stream.avail_out = (uint)outBuf.Length;
 
-						// Errors in this loop are not checked; only the finishing pass below
-						// checks them.
+						// The stream's end leaves any bytes after it unread; an error stops here.
 						err = Zip.inflate ( ref stream, Zip.Z_NO_FLUSH );
 
 						int outAmt = (int)((uint)outBuf.Length - stream.avail_out);
 						Marshal.Copy( outPtr, outBuf, 0, outAmt ); 
 
 						decompressedStream.Write( outBuf, 0, outAmt );
+
+						if ( err == Zip.Z_STREAM_END )
+							break;
+						else if ( err != Zip.Z_OK )
+							throw new Exception( "Error while inflating stream: "+err );
 					}
 				}
 
@@ -136,8 +140,10 @@ namespace Autodesk.Buzzsaw.BzLocation {
 				throw ex;
 			}
 			finally {
-				// Unmanaged buffers are always freed, but on an exception the zlib stream is not
-				// ended.
+				// Unmanaged buffers are always freed, and on an exception the zlib stream is
+				// ended too.
+				if ( stream.state != IntPtr.Zero )
+					Zip.inflateEnd ( ref stream );
 				if ( outPtr != IntPtr.Zero )
 					Marshal.FreeHGlobal( outPtr );
 				if ( inPtr != IntPtr.Zero )
@@ -217,6 +223,8 @@ namespace Autodesk.Buzzsaw.BzLocation {
 				throw ex;
 			}
 			finally {
+				if ( stream.state != IntPtr.Zero )
+					Zip.deflateEnd ( ref stream );
 				if ( inPtr != IntPtr.Zero )
 					Marshal.FreeHGlobal( inPtr );
 				if ( outPtr != IntPtr.Zero )

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Autodesk.Buzzsaw.BzLocation.Component;
 using PROJECTPOINTCLIENTLib;
 using Xunit;
@@ -18,6 +20,10 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
             Assert.Same(login, API.GetAllLoginsFromSession()[0]);
             Assert.Contains(login, API.GetAllLoginsFromSession(DemoUrl.ToUpper()));
             Assert.Empty(API.GetAllLoginsFromSession("https://localhost/elsewhere"));
+
+            // an http URL signs in to the site's WebDAV URL, the one its login names
+            Assert.NotNull(API.CreateSession(new BzSite("http://localhost/client/demo", "http://localhost/client/demo"), "demo", "demo", false, out login));
+            Assert.Equal(DemoUrl, login.ActualUrl);
         }
 
         [Theory]
@@ -46,6 +52,27 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
             Assert.Equal(site.ActualUrl, Assert.Single(API.GetMRUSites()).ActualUrl);
             ILogin saved = Assert.Single(API.GetSavedLogins().GetLoginsForSite(site));
             Assert.Equal(new string[] { "https://webdav.buzzsaw.com/site", "ann", "pw" }, new string[] { saved.ActualUrl, saved.UserName, saved.Password });
+        }
+
+        [Fact]
+        public void BlankPasswordKeepsThePasswordThatTheOlderClientSaved()
+        {
+            UseSite("webdav.buzzsaw.com/site", "ann ");
+            string userDat = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ProjectPoint", "user.dat");
+            Directory.CreateDirectory(Path.GetDirectoryName(userDat));
+            using (FileStream file = File.Create(userDat))
+            {
+                MemoryStream entries = new MemoryStream();
+                new BzLogin(ThickUrl, ThickUrl, "ann", "pw").Write(entries);
+                entries.Position = 0;
+                Zip.Compress(entries, file);
+            }
+            BzSite site = new BzSite(ThickUrl, ThickUrl);
+
+            ILogin login;
+            Assert.NotNull(API.CreateSession(site, "ann", "", true, out login));
+
+            Assert.Equal("pw", Assert.Single(API.GetSavedLogins().GetLoginsForSite(site)).Password);
         }
 
         [Fact]

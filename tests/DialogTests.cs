@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Buzzsaw.BzLocation.Component;
@@ -101,6 +102,54 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
             Assert.Equal("Plans", location.LocationData.Name);
             ILocationData saved = _mgr.ReadLocationByName("Plans").LocationData;
             Assert.Equal(new object[] { DemoUrl, "/Drawings", PPResourceType.PPRESOURCE_FOLDER }, new object[] { saved.DisplayUrl, saved.Folder, saved.PPObjectType });
+        }
+
+        [Fact]
+        public void AddLocationDialogStillLoadsAFolderAfterFiveListingsFail()
+        {
+            string site = UseSite("localhost/demo", "demo demo");
+            foreach (string folder in new string[] { "A/1", "B/1", "C/1", "D/1", "E/1", "Drawings/Levels" })
+            {
+                Directory.CreateDirectory(Path.Combine(site, folder));
+            }
+            File.WriteAllText(Path.Combine(site, "Drawings/Levels/Plan.dwg"), "");
+            ProjectPointTree tree = null;
+            System.Func<string, TreeNode> node = path => tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == path.Split('/')[0]).Nodes[0];
+
+            Assert.Null(Run(() => _component.LaunchAddLocationDlg(System.IntPtr.Zero, _mgr),
+                () => _SignIn("demo"),
+                () =>
+                {
+                    NewLocationShortcut dialog = Top<NewLocationShortcut>();
+                    tree = dialog == null ? null : Field<ProjectPointTree>(dialog, "tree");
+                    bool listed = tree != null && tree.Nodes[0].Nodes.Count == 6;
+                    if (listed)
+                    {
+                        tree.Nodes[0].Expand();
+                    }
+                    return listed;
+                },
+                () => tree.Nodes[0].Nodes.Cast<TreeNode>().All(n => n.Nodes.Count == 1),
+                () =>
+                {
+                    // five folders go from the server, and each is then opened
+                    foreach (string folder in new string[] { "A/1", "B/1", "C/1", "D/1", "E/1" })
+                    {
+                        Directory.Delete(Path.Combine(site, folder));
+                        tree.SelectedNode = node(folder);
+                    }
+                    return true;
+                },
+                () => { tree.SelectedNode = node("Drawings/Levels"); return true; },
+                () =>
+                {
+                    bool loaded = node("Drawings/Levels").Nodes.Count == 1;
+                    if (loaded)
+                    {
+                        Click(Top<NewLocationShortcut>(), "cancel");
+                    }
+                    return loaded;
+                }));
         }
 
         [Fact]

@@ -35,10 +35,21 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
         /// </summary>
         protected void UseRemappedSite()
         {
+            UseSite("webdav.buzzsaw.com/site", "ann pw");
+        }
+
+        /// <summary>
+        /// Points SITES_ROOT at a folder of its own holding the site "server/site" with that one
+        /// account ("name password"); returns the site's folder.
+        /// </summary>
+        protected string UseSite(string site, string account)
+        {
             _sitesRoot = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(Path.Combine(_sitesRoot, "webdav.buzzsaw.com", "site"));
-            File.WriteAllText(Path.Combine(_sitesRoot, "webdav.buzzsaw.com", "site.users"), "ann pw\n");
+            string folder = Path.Combine(_sitesRoot, site);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(folder + ".users", account + "\n");
             Environment.SetEnvironmentVariable("SITES_ROOT", _sitesRoot);
+            return folder;
         }
 
         public void Dispose()

@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Autodesk.Buzzsaw.BzLocation.Tests
@@ -21,6 +24,19 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
 
             Assert.True(compressed.Length < data.Length);
             Assert.Equal(data, decompressed.ToArray());
+        }
+
+        [Fact]
+        public void BytesAfterTheStreamAreIgnoredAndCorruptInputThrows()
+        {
+            MemoryStream compressed = new MemoryStream();
+            Zip.Compress(new MemoryStream(Encoding.ASCII.GetBytes("saved logins")), compressed);
+            compressed.Write(new byte[] { 1, 2, 3 }, 0, 3);
+            MemoryStream decompressed = new MemoryStream();
+
+            Assert.True(Task.Run(() => Zip.Decompress(new MemoryStream(compressed.ToArray()), decompressed)).Wait(10000));
+            Assert.Equal("saved logins", Encoding.ASCII.GetString(decompressed.ToArray()));
+            Assert.Throws<AggregateException>(() => Task.Run(() => Zip.Decompress(new MemoryStream(new byte[] { 1, 2, 3, 4 }), new MemoryStream())).Wait(10000));
         }
     }
 }
