@@ -795,7 +795,7 @@ namespace Autodesk.Buzzsaw.BzLocation
 
       for (int iLogin = 0; iLogin < logins.Length; ++iLogin)
       {
-        if (logins[iLogin].ActualServerName == serverName &&
+        if (CompareServerNames(logins[iLogin].ActualServerName, serverName) == 0 &&
             logins[iLogin].SiteName == siteName &&
             logins[iLogin].UserName == userName)
         {

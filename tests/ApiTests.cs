@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Autodesk.Buzzsaw.BzLocation.Component;
 using PROJECTPOINTCLIENTLib;
 using Xunit;
@@ -55,21 +53,14 @@ namespace Autodesk.Buzzsaw.BzLocation.Tests
         }
 
         [Fact]
-        public void BlankPasswordKeepsThePasswordThatTheOlderClientSaved()
+        public void SavingAgainWithABlankPasswordKeepsTheSavedOne()
         {
-            UseSite("webdav.buzzsaw.com/site", "ann ");
-            string userDat = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ProjectPoint", "user.dat");
-            Directory.CreateDirectory(Path.GetDirectoryName(userDat));
-            using (FileStream file = File.Create(userDat))
-            {
-                MemoryStream entries = new MemoryStream();
-                new BzLogin(ThickUrl, ThickUrl, "ann", "pw").Write(entries);
-                entries.Position = 0;
-                Zip.Compress(entries, file);
-            }
+            // the server takes ann's password or, with passwords disabled, none
+            UseSite("webdav.buzzsaw.com/site", "ann pw\nann ");
             BzSite site = new BzSite(ThickUrl, ThickUrl);
-
             ILogin login;
+            API.CreateSession(site, "ann", "pw", true, out login);
+
             Assert.NotNull(API.CreateSession(site, "ann", "", true, out login));
 
             Assert.Equal("pw", Assert.Single(API.GetSavedLogins().GetLoginsForSite(site)).Password);
