@@ -554,13 +554,7 @@ namespace Autodesk.Buzzsaw.BzLocation
         n2 = "webfolders.buzzsaw.com";
       }
 
-      int diff =  string.Compare(n1, n2, true);
-      if (diff == 0)
-      {
-        return 0;
-      }
-
-      return diff;
+      return string.Compare(n1, n2, true);
     }
 
     /// <summary>
@@ -1044,10 +1038,7 @@ namespace Autodesk.Buzzsaw.BzLocation
 
     private static int _CompareServers(ISite s1, ISite s2)
     {
-      string serverOne = s1.ActualServerName;
-      string serverTwo = s2.ActualServerName;
-
-      return CompareServerNames(serverOne, serverTwo);
+      return CompareServerNames(s1.ActualServerName, s2.ActualServerName);
     }
 
     private static bool _IsProdServerName(string serverName)

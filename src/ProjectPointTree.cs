@@ -99,7 +99,7 @@ namespace Autodesk.Buzzsaw.BzLocation
             {
                 // Completed work over all work seen since the queue last emptied, e.g. 3 done, 2
                 // running, 5 waiting gives 3/10 = 0.3.
-                percentDone = (float) ((float) _threadsCompleted / (float) (total + _threadsCompleted));
+                percentDone = (float) _threadsCompleted / (total + _threadsCompleted);
             }
 
             // Throws if Init was never called, because _statusDelegate is still null.
@@ -230,7 +230,7 @@ namespace Autodesk.Buzzsaw.BzLocation
         {
             for (int index=0; index<nodeList.Count; index++)
             {
-                if (node == (PPTreeNode)nodeList[index])
+                if (node == nodeList[index])
                 {
                     return index;
                 }
