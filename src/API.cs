@@ -755,7 +755,7 @@ namespace Autodesk.Buzzsaw.BzLocation
 
     private static RegistryKey _GetMRURegistryKey(bool bWritable)
     {
-      int ppVersion = _LastestProjectPointRegistryVersion;			
+      int ppVersion = _LatestProjectPointRegistryVersion;			
       if (ppVersion > 0)
       {
         string location = string.Format(PP_MRU_LOCATION_KEY, ppVersion);
@@ -903,7 +903,7 @@ namespace Autodesk.Buzzsaw.BzLocation
       }
     }
 
-    private static int _LastestProjectPointRegistryVersion
+    private static int _LatestProjectPointRegistryVersion
     {
       get
       {
@@ -943,7 +943,7 @@ namespace Autodesk.Buzzsaw.BzLocation
     {
       get
       {
-        int ppVersion = _LastestProjectPointRegistryVersion;
+        int ppVersion = _LatestProjectPointRegistryVersion;
         if (ppVersion>0)
         {
           string ppLocation = string.Format(PP_USERDAT_ROOT_LOCATION_KEY, ppVersion);

@@ -23,7 +23,7 @@ namespace Autodesk.Buzzsaw.BzLocation {
 
 			public IntPtr zAlloc;
 			public IntPtr zFree;
-			public IntPtr opaqe;
+			public IntPtr opaque;
 			public int data_type;
 
 			public uint adler;
@@ -68,7 +68,7 @@ namespace Autodesk.Buzzsaw.BzLocation {
 			// Null allocator pointers make zlib use its default malloc and free.
 			stream.zAlloc = IntPtr.Zero;
 			stream.zFree = IntPtr.Zero;
-			stream.opaqe = IntPtr.Zero;
+			stream.opaque = IntPtr.Zero;
 
 			IntPtr			outPtr = IntPtr.Zero;
 			IntPtr			inPtr = IntPtr.Zero;
@@ -157,7 +157,7 @@ namespace Autodesk.Buzzsaw.BzLocation {
 			
 			stream.zAlloc = IntPtr.Zero;
 			stream.zFree = IntPtr.Zero;
-			stream.opaqe = IntPtr.Zero;
+			stream.opaque = IntPtr.Zero;
 
 			IntPtr			outPtr = IntPtr.Zero;
 			IntPtr			inPtr = IntPtr.Zero;
